@@ -1,0 +1,82 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using Dicom;
+using Fendavia.Model;
+using System.Threading;
+
+namespace Fendavia
+{
+    internal static class Extensions
+    {
+        /// <summary>
+        /// Returns the image dataset
+        /// </summary>
+        public static DicomDataset GetDataset(this tblImage image)
+        {
+            // Returns null when the file is missing or has no valid DICOM header.
+            if (System.IO.File.Exists(image.Location))
+            {
+                if (DicomFile.HasValidHeader(image.Location))
+                    return DicomFile.Open(image.Location).Dataset;
+            }
+            return null;
+        }
+        /// <summary>
+        /// Returns the GDT string for the give worklist
+        /// </summary>
+        public static string ToGDT(this tblWorklist wkl)
+        {
+            return Common.Worklist2GDT(wkl);
+        }
+        /// <summary>
+        /// Returns worklist object if gdt is OK
+        /// </summary>
+        public static tblWorklist FromGDTFile(this string gdt)
+        {
+            return Common.Gdt2Worklist(gdt);
+        }
+
+        /// <summary>
+        /// Tries the exact format in the invariant culture first, then falls back to a
+        /// culture-dependent parse. If both fail, the result is DateTime.MinValue.
+        /// </summary>
+        public static DateTime ResolveDate(this string s, string format)
+        {
+            DateTime tmp = DateTime.MinValue;
+            var ok = DateTime.TryParseExact(s, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out tmp);
+            if (ok)
+                return tmp;
+            ok = DateTime.TryParse(s, out tmp);
+            return tmp;
+        }
+        public static void AppendLineEx(this StringBuilder sb, string line)
+        {
+            if (string.IsNullOrEmpty(line))
+                return;
+            sb.AppendLine(line);
+        }
+
+        /// <summary>
+        /// A null format list means every pattern of the current culture is tried. If none matches,
+        /// Convert.ChangeType throws on unparsable text.
+        /// </summary>
+        public static DateTime ToDate(this string dateTimeStr, string[] dateFmt)
+        {
+            if (dateFmt == null)
+            {
+                var df = Thread.CurrentThread.CurrentCulture.DateTimeFormat;
+                dateFmt = df.GetAllDateTimePatterns();
+            }
+            DateTime res = DateTime.MinValue;
+            if (DateTime.TryParseExact(dateTimeStr, dateFmt, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime dt))
+            {
+                res = dt;
+            }
+            else
+                res = (DateTime)Convert.ChangeType(dateTimeStr, typeof(DateTime));
+            return res;
+        }
+    }
+}
