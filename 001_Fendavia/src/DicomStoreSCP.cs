@@ -97,7 +97,7 @@ namespace Fendavia
                 // GetSingleValue throws if the tag is missing, so an instance without Modality or
                 // StudyInstanceUID fails before it is saved.
                 string modality = request.Dataset.GetSingleValue<string>(DicomTag.Modality);
-                var basePath = Path.GetFullPath(Common.DCMFolder);
+                var basePath = Path.GetFullPath(Config.DCMFolder);
                 var locationPath = Path.GetFullPath(Path.Combine(basePath, SOPInstanceUID) + GetExtension(modality));
                 // Both paths are fully resolved first, so a UID holding ".." or separators cannot
                 // place the file outside the base folder.

@@ -51,12 +51,15 @@ namespace Fendavia.Implementations
 
                 DoImport();
             }
+            // Images that arrived and files that came in show without a click.
+            OnListDataChange(GetImages(), "Images");
+            OnListDataChange(GetAppointments(), "Appointments");
             tmr.Start();
         }
 
         public void DoExport()
         {
-            Common.PutFilesToUSB(Config.USBDriveLabel, Common.DCMFolder, GetProgress);
+            Common.PutFilesToUSB(Config.USBDriveLabel, Config.DCMFolder, GetProgress);
             // After each run the bar shows 100 and "Completed" for half a second, then resets to 0
             // with empty text.
             OnProgressChanged(100, "Completed");
@@ -74,7 +77,7 @@ namespace Fendavia.Implementations
 
         public IEnumerable<ListEntry> GetImages()
         {
-            Images = ImageFactory.CreateImagesParalell(Common.DCMFolder, SearchOption.AllDirectories);
+            Images = ImageFactory.CreateImagesParalell(Config.DCMFolder, SearchOption.AllDirectories);
             return Common.Images2View(Images);
         }
 
@@ -85,7 +88,7 @@ namespace Fendavia.Implementations
 
         public IEnumerable<ListEntry> GetAppointments()
         {
-            Appointments = AppointmentFactory.CreateAppointments(Common.GDTFolder, SearchOption.TopDirectoryOnly);
+            Appointments = AppointmentFactory.CreateAppointments(Config.GDTFolder, SearchOption.TopDirectoryOnly);
             return Common.Worklist2View(Appointments);
         }
 

@@ -1,0 +1,8 @@
+namespace Fendavia.Model
+{
+    public class tblStudy
+    {
+        public string AccessionNumber { get; set; }
+        public string Anamnesis { get; set; }
+    }
+}
