@@ -105,6 +105,7 @@ namespace Fendavia
                 {
                     return new DicomCStoreResponse(request, DicomStatus.ProcessingFailure);
                 }
+                Directory.CreateDirectory(basePath);
                 request.File.Save(locationPath);
                 return new DicomCStoreResponse(request, DicomStatus.Success);
             }
