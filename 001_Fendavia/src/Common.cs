@@ -267,8 +267,9 @@ namespace Fendavia
         {
             for (int i = 0; i < files.Count; i++)
             {
-                if (Config.IsOverwrite || !File.Exists(target(files[i])))
-                    copy(files[i], target(files[i]));
+                var to = target(files[i]);
+                if (Config.IsOverwrite || !File.Exists(to))
+                    copy(files[i], to);
                 progress?.Invoke((i + 1) * 100 / files.Count, $"{text} {i + 1}/{files.Count}");
             }
         }

@@ -47,9 +47,9 @@ namespace Dicom
 
         public static DicomFile Open(string path)
         {
-            if (!HasValidHeader(path))
-                throw new IOException($"{path} is not a DICOM Part 10 file");
             var bytes = File.ReadAllBytes(path);
+            if (bytes.Length < 132 || Encoding.ASCII.GetString(bytes, 128, 4) != "DICM")
+                throw new IOException($"{path} is not a DICOM Part 10 file");
             var reader = new DicomReader(bytes, 132, true);
             var meta = reader.Read(bytes.Length, true);
             // The group length is written anew on Save.
