@@ -89,6 +89,7 @@ namespace Fendavia.Tests
             Assert.Equal(new DateTime(1970, 5, 15), wl.Patient.Birthdate);
             Assert.Equal("A1", wl.Study.AccessionNumber);
             Assert.Equal(("SPD3445", "EXAM74"), (wl.ScheduledProcedureStepID, wl.ScheduledProcedureStepDescr));
+            Assert.Equal(("RP454", "EXAM6", "US"), (wl.RequestedProcedureID, wl.RequestedProcedureDescr, wl.Modality));
             Assert.Equal(new DateTime(2026, 3, 10, 8, 56, 7), wl.AppDateTime);
         }
     }
