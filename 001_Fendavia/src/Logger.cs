@@ -40,18 +40,16 @@ namespace Fendavia
         }
         private static void ThreadSafeWrite(string filename, string message)
         {
-            // The lock guards only the write. The file is opened outside it, so concurrent callers
-            // can fail to open it, and that exception is not caught.
+            // The lock guards the open as well as the write, so concurrent callers take turns with
+            // the file.
+            lock (locker)
             using (FileStream fs = new FileStream(filename, FileMode.Append, FileAccess.Write, FileShare.Read))
             {
                 using (StreamWriter writer = new StreamWriter(fs, Encoding.UTF8))
                 {
                     try
                     {
-                        lock (locker)
-                        {
-                            writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffff") + " " + message);
-                        }
+                        writer.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffff") + " " + message);
                     }
                     catch { }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Fendavia.Implementations;
 using Xunit;
 
@@ -38,10 +39,13 @@ namespace Fendavia.Tests
         }
 
         [Fact]
-        public void DoLogging_writes_a_timestamped_line_per_level()
+        public void DoLogging_writes_a_timestamped_line_per_level_also_from_several_threads()
         {
+            File.Delete("Logs/Debug.log");
             new CalratroRemote().DoLogging("logged by the test", LogLevel.Debug);
             Assert.Matches(new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{4} logged by the test$", RegexOptions.Multiline), File.ReadAllText("Logs/Debug.log"));
+            Parallel.For(0, 100, i => Logger.Debug("logged in parallel"));
+            Assert.Equal(100, Regex.Matches(File.ReadAllText("Logs/Debug.log"), "logged in parallel").Count);
         }
     }
 }
