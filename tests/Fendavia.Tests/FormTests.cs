@@ -38,16 +38,19 @@ namespace Fendavia.Tests
             {
                 frm.Show();
                 Find<TextBox>(frm, "PortTxt").Text = port;
+                Find<CheckBox>(frm, "chkOverwrite").Checked = false;
                 Find<Button>(frm, button).PerformClick();
             }
         }
 
         [Fact]
-        public void Settings_OK_saves_and_reapplies_the_port_and_Cancel_keeps_it()
+        public void Settings_OK_saves_and_reapplies_the_port_and_Cancel_or_an_empty_port_keeps_it()
         {
             TestEnv.Configure("StoreSCPPort = 11261");
             var calratro = new CalratroRemote();
             calratro.DoConfigure();
+            Settings("", "OKButton");
+            Assert.True(Config.IsOverwrite);
             Settings("11262", "OKButton");
             calratro.SaveConfig();
             Assert.Contains("StoreSCPPort = 11262", File.ReadAllText(TestEnv.Ini));

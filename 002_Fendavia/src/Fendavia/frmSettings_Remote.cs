@@ -83,23 +83,25 @@ namespace Fendavia
 			txtGDTPath.Text = Config.VarioGDTFolder;
 		}
 
-		private void SetSettings()
+		private bool SetSettings()
 		{
+			// An empty or non-numeric port box applies nothing, so the form stays open for a fix.
+			if (!int.TryParse(PortTxt.Text, out int port) || !int.TryParse(txtWorklistPort.Text, out int worklistPort))
+				return false;
 			// The auto-import and auto-export boxes are hidden, yet their loaded values are
 			// written back unchanged.
 			Config.IsAutoSend = chkAutoImport.Checked;
 			Config.IsAutoSave = chkAutoExport.Checked;
 			Config.IsOverwrite = chkOverwrite.Checked;
 			Config.IsShowDelImageButton = chkShowDelBtn.Checked;
-			// Convert.ToInt32 throws FormatException on non-numeric text and OverflowException
-			// past Int32 range; an empty box also throws, so OKButton_Click never reaches Close.
-			Config.StoreSCPPort = Convert.ToInt32(PortTxt.Text);
-			Config.WorklistPort = Convert.ToInt32(txtWorklistPort.Text);
+			Config.StoreSCPPort = port;
+			Config.WorklistPort = worklistPort;
 			Config.USBDriveLabel = DriveLabelTxt.Text;
 			Config.IsEncrypt = chkEncrypt.Checked;
 			Config.VarioGDTFolder = txtGDTPath.Text;
 			// Runs after every Config field is assigned, so all edits are persisted together.
 			Config.SetConfig();
+			return true;
 		}
 
 		private void txtWorklistPort_TextChanged(object sender, EventArgs e)
@@ -109,8 +111,8 @@ namespace Fendavia
 		private void OKButton_Click(object sender, EventArgs e)
 		{
 			// Save before closing; Cancel only closes, leaving Config untouched.
-			SetSettings();
-			Close();
+			if (SetSettings())
+				Close();
 		}
 
 		protected override void Dispose(bool disposing)
