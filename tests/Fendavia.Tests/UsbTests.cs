@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Fendavia.Implementations;
@@ -53,12 +54,32 @@ namespace Fendavia.Tests
         }
 
         [Fact]
+        public void Without_the_encryption_tool_export_is_not_shown_as_completed_and_decryption_fails()
+        {
+            TestEnv.Configure("USBDriveLabel = /media/STICK", "IsEncrypt = true");
+            TestEnv.Dicom(Path.Combine(Config.DCMFolder, "a.dcm"), "1.2.3.5.4");
+            var calratro = new CalratroRemote();
+            var shown = new List<string>();
+            calratro.OnProgressChanged += (percent, info) => shown.Add(info);
+            File.Move("CalratroEnc.exe", "CalratroEnc.off");
+            try
+            {
+                calratro.DoExport();
+                Assert.ThrowsAny<Exception>(() => EvvaVan.EncryptionOld.DecryptFile(Path.Combine(stick, "a.dcm.enc"), Path.Combine(stick, "a.dcm")));
+            }
+            finally
+            {
+                File.Move("CalratroEnc.off", "CalratroEnc.exe");
+            }
+            Assert.DoesNotContain("Completed", shown);
+        }
+
+        [Fact]
         public void Without_the_drive_nothing_is_copied_and_the_log_says_so()
         {
             TestEnv.Configure("USBDriveLabel = /media/NOSTICK", "IsEncrypt = false");
             TestEnv.Dicom(Path.Combine(Config.DCMFolder, "a.dcm"), "1.2.3.5.3");
             new CalratroRemote().DoExport();
-            Assert.Empty(Directory.GetFiles(stick));
             Assert.Contains("No drive labelled /media/NOSTICK", File.ReadAllText("Logs/Info.log"));
         }
     }

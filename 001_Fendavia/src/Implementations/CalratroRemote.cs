@@ -59,9 +59,18 @@ namespace Fendavia.Implementations
 
         public void DoExport()
         {
-            Common.PutFilesToUSB(Config.USBDriveLabel, Config.DCMFolder, GetProgress);
-            // After each run the bar shows 100 and "Completed" for half a second, then resets to 0
-            // with empty text.
+            try
+            {
+                Common.PutFilesToUSB(Config.USBDriveLabel, Config.DCMFolder, GetProgress);
+            }
+            catch (Exception ex)
+            {
+                // E.g. without the encryption tool: logged, and not shown as completed.
+                Logger.Error(ex.Message);
+                return;
+            }
+            // After each run that did not fail the bar shows 100 and "Completed" for half a second,
+            // then resets to 0 with empty text.
             OnProgressChanged(100, "Completed");
             Thread.Sleep(500);
             OnProgressChanged(0, "");
@@ -69,7 +78,16 @@ namespace Fendavia.Implementations
 
         public void DoImport()
         {
-            Common.GetFilesFromUSB(Config.USBDriveLabel, Config.VarioGDTFolder, GetProgress, new[] { ".gdt", ".gdt.enc", ".cgdt" });
+            try
+            {
+                Common.GetFilesFromUSB(Config.USBDriveLabel, Config.VarioGDTFolder, GetProgress, new[] { ".gdt", ".gdt.enc", ".cgdt" });
+            }
+            catch (Exception ex)
+            {
+                // E.g. without the encryption tool: logged, and not shown as completed.
+                Logger.Error(ex.Message);
+                return;
+            }
             OnProgressChanged(100, "Completed");
             Thread.Sleep(500);
             OnProgressChanged(0, "");

@@ -29,6 +29,7 @@ namespace EvvaVan
       }
       catch (Exception ex)
       {
+        throw;
       }
     }
 
@@ -49,6 +50,7 @@ namespace EvvaVan
       }
       catch (Exception ex)
       {
+        throw;
       }
     }
   }

@@ -38,8 +38,6 @@ namespace Fendavia
                 p.Start();
                 // 360000 ms is six minutes.
                 p.WaitForExit(360000);
-                // Every exception is swallowed, so the caller cannot tell whether the tool ran or
-                // the target file exists.
                 if (!p.HasExited)
                 {
                     p.Kill();
@@ -47,7 +45,9 @@ namespace Fendavia
             }
             catch (Exception)
             {
-                
+                // A tool that is missing or cannot start is handed on, so the caller can tell that
+                // no target file was written.
+                throw;
             }
         }
 
@@ -70,7 +70,7 @@ namespace Fendavia
             }
             catch (Exception)
             {
-                
+                throw;
             }
         }
     }
