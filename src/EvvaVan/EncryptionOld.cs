@@ -34,12 +34,12 @@ namespace EvvaVan
     }
 
 
-    public static void DecryptFile(string inputFile, string fsDrypt)
+    public static void DecryptFile(string inputFile, string decryptedFile)
     {
       try
       {
         ProcessStartInfo processStartInfo = new ProcessStartInfo();
-        processStartInfo.Arguments = "\"D;" + inputFile + ";" + fsDrypt + ";ENCRYPTION_KEY_PLACEHOLDER\"";
+        processStartInfo.Arguments = "\"D;" + inputFile + ";" + decryptedFile + ";ENCRYPTION_KEY_PLACEHOLDER\"";
         processStartInfo.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
         Process process = new Process();
         process.StartInfo = processStartInfo;

@@ -74,14 +74,14 @@ namespace Fendavia
         /// </summary>
         public static IEnumerable<tblWorklist> QueryWorklist(string calledAET, string remoteHost, int remotePort, DateTime start, DateTime end, string callingAET = "CALRATRO")
         {
-            List<DicomDataset> tmp = new List<DicomDataset>();
+            List<DicomDataset> responses = new List<DicomDataset>();
             // Filters only on the calling AE title and the scheduled date range. The other
             // criteria stay open.
             DicomCFindRequest cfind = DicomCFindRequest.CreateWorklistQuery(
                 null, null, callingAET, null, "", new DicomDateRange(start, end));
             cfind.OnResponseReceived = (DicomCFindRequest rq, DicomCFindResponse rp) =>
             {
-                tmp.Add(rp.Dataset);
+                responses.Add(rp.Dataset);
             };
             DicomClient client = new DicomClient();
             client.AddRequest(cfind);
@@ -98,7 +98,7 @@ namespace Fendavia
 
             // Evaluation is deferred, so the network query runs only when the caller first
             // enumerates the result, and again on each new enumeration.
-            foreach (var ds in tmp)
+            foreach (var ds in responses)
             {
                 // Responses with no dataset, such as the final status, are skipped.
                 if (ds == null)

@@ -65,10 +65,10 @@ namespace Fendavia
             MimicAETS = new BindingList<AETNode>();
             foreach (var aet in AETS.Split('|'))
             {
-                var kal = aet.Split('&');
-                if (kal.Length == 2)
+                var pair = aet.Split('&');
+                if (pair.Length == 2)
                 {
-                    MimicAETS.Add(new AETNode() { AET = kal[0], AliasAET = kal[1] });
+                    MimicAETS.Add(new AETNode() { AET = pair[0], AliasAET = pair[1] });
                 }
             }
         }

@@ -51,13 +51,13 @@ namespace Fendavia
             }
         }
 
-        public static void DecryptFile(string inputFile, string fsDrypt)
+        public static void DecryptFile(string inputFile, string decryptedFile)
         {
             try
             {
 
                 ProcessStartInfo psi = new ProcessStartInfo();
-                psi.Arguments = "\"D;" + inputFile + ";" + fsDrypt + ";ENCRYPTION_KEY_PLACEHOLDER\"";
+                psi.Arguments = "\"D;" + inputFile + ";" + decryptedFile + ";ENCRYPTION_KEY_PLACEHOLDER\"";
                 psi.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
                 Process p = new Process();
                 p.StartInfo = psi;

@@ -44,12 +44,12 @@ namespace Fendavia
         /// </summary>
         public static DateTime ResolveDate(this string s, string format)
         {
-            DateTime tmp = DateTime.MinValue;
-            var ok = DateTime.TryParseExact(s, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out tmp);
+            DateTime date = DateTime.MinValue;
+            var ok = DateTime.TryParseExact(s, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
             if (ok)
-                return tmp;
-            ok = DateTime.TryParse(s, out tmp);
-            return tmp;
+                return date;
+            ok = DateTime.TryParse(s, out date);
+            return date;
         }
         public static void AppendLineEx(this StringBuilder sb, string line)
         {

@@ -61,7 +61,7 @@ namespace Fendavia.Implementations
         {
             try
             {
-                Common.PutFilesToUSB(Config.USBDriveLabel, Config.DCMFolder, GetProgress);
+                Common.PutFilesToUSB(Config.USBDriveLabel, Config.DCMFolder, ReportProgress);
             }
             catch (Exception ex)
             {
@@ -80,7 +80,7 @@ namespace Fendavia.Implementations
         {
             try
             {
-                Common.GetFilesFromUSB(Config.USBDriveLabel, Config.VarioGDTFolder, GetProgress, new[] { ".gdt", ".gdt.enc", ".cgdt" });
+                Common.GetFilesFromUSB(Config.USBDriveLabel, Config.VarioGDTFolder, ReportProgress, new[] { ".gdt", ".gdt.enc", ".cgdt" });
             }
             catch (Exception ex)
             {
@@ -95,7 +95,7 @@ namespace Fendavia.Implementations
 
         public IEnumerable<ListEntry> GetImages()
         {
-            Images = ImageFactory.CreateImagesParalell(Config.DCMFolder, SearchOption.AllDirectories);
+            Images = ImageFactory.CreateImagesParallel(Config.DCMFolder, SearchOption.AllDirectories);
             return Common.Images2View(Images);
         }
 
@@ -123,7 +123,7 @@ namespace Fendavia.Implementations
             Logger.Log(message, level);
         }
 
-        private void GetProgress(int progress, string message)
+        private void ReportProgress(int progress, string message)
         {
             OnProgressChanged(progress, message);
         }

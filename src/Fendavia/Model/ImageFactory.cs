@@ -12,7 +12,7 @@ namespace Fendavia.Model
         /// One record per file with a valid DICOM header, the files read in parallel. A missing
         /// folder gives none; a file that cannot be read is logged and left out.
         /// </summary>
-        public static IEnumerable<tblImage> CreateImagesParalell(string folder, SearchOption searchOption = SearchOption.TopDirectoryOnly)
+        public static IEnumerable<tblImage> CreateImagesParallel(string folder, SearchOption searchOption = SearchOption.TopDirectoryOnly)
         {
             if (!Directory.Exists(folder))
                 return new List<tblImage>();
