@@ -27,7 +27,7 @@ namespace EvvaVan
         if (!process.HasExited)
           process.Kill();
       }
-      catch (Exception ex)
+      catch (Exception)
       {
         throw;
       }
@@ -48,7 +48,7 @@ namespace EvvaVan
         if (!process.HasExited)
           process.Kill();
       }
-      catch (Exception ex)
+      catch (Exception)
       {
         throw;
       }

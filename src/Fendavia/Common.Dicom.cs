@@ -112,8 +112,7 @@ namespace Fendavia
                     // Only the first scheduled procedure step is used. An empty sequence throws
                     // here, and the entry is then logged and dropped.
                     var procedureStep = procedureStepSq.First();
-                    DicomSequence otherPatID = null;
-                    bool ok = ds.TryGetSequence(DicomTag.OtherPatientIDsSequence, out otherPatID);
+                    ds.TryGetSequence(DicomTag.OtherPatientIDsSequence, out DicomSequence otherPatID);
                     // When the name is absent, "^" gives empty first and last names.
                     var patname = new DicomPersonName(DicomTag.PatientName, ds.GetSingleValueOrDefault(DicomTag.PatientName, "^"));
                     var datetime = procedureStep.GetDateTime(DicomTag.ScheduledProcedureStepStartDate, DicomTag.ScheduledProcedureStepStartTime);
@@ -141,7 +140,6 @@ namespace Fendavia
                             OtherPatID = otherPatID is null || otherPatID.Items.Count <= 0 ? "" : otherPatID.Items[0].GetString(DicomTag.PatientID),
                         }
                     };
-                    otherPatID = null;
 
                 }
                 catch (Exception ex)
@@ -152,7 +150,6 @@ namespace Fendavia
                 // A failed entry is skipped and does not stop the remaining results.
                 if (wl != null)
                     yield return wl;
-                wl = null;
 
             }
 

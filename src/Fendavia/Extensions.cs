@@ -44,11 +44,9 @@ namespace Fendavia
         /// </summary>
         public static DateTime ResolveDate(this string s, string format)
         {
-            DateTime date = DateTime.MinValue;
-            var ok = DateTime.TryParseExact(s, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
-            if (ok)
+            if (DateTime.TryParseExact(s, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
                 return date;
-            ok = DateTime.TryParse(s, out date);
+            DateTime.TryParse(s, out date);
             return date;
         }
         public static void AppendLineEx(this StringBuilder sb, string line)
@@ -66,17 +64,14 @@ namespace Fendavia
         {
             if (dateFmt == null)
             {
-                var df = Thread.CurrentThread.CurrentCulture.DateTimeFormat;
-                dateFmt = df.GetAllDateTimePatterns();
+                dateFmt = Thread.CurrentThread.CurrentCulture.DateTimeFormat.GetAllDateTimePatterns();
             }
-            DateTime res = DateTime.MinValue;
             if (DateTime.TryParseExact(dateTimeStr, dateFmt, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime dt))
             {
-                res = dt;
+                return dt;
             }
             else
-                res = (DateTime)Convert.ChangeType(dateTimeStr, typeof(DateTime));
-            return res;
+                return (DateTime)Convert.ChangeType(dateTimeStr, typeof(DateTime));
         }
     }
 }

@@ -60,9 +60,8 @@ namespace Fendavia
 
 		private void frmSettings_Remote_Paint(object sender, PaintEventArgs e)
 		{
-			Rectangle clientRectangle = ClientRectangle;
 			// The form has no border style, so this outline is its only visible edge.
-			ControlPaint.DrawBorder3D(e.Graphics, clientRectangle, Border3DStyle.Flat);
+			ControlPaint.DrawBorder3D(e.Graphics, ClientRectangle, Border3DStyle.Flat);
 		}
 
 		private void CancelButton_Click(object sender, EventArgs e)
