@@ -87,7 +87,7 @@ namespace Fendavia
             // apply.
             if (!File.Exists(configfile))
             {
-                using (var f = File.Create(configfile))
+                using (File.Create(configfile))
                 { }
             }
             var source = new Nini.Config.IniConfigSource(configfile);
@@ -133,7 +133,7 @@ namespace Fendavia
             string configfile = System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, CALRATRO + ".ini");
             if (!File.Exists(configfile))
             {
-                using (var f = File.Create(configfile))
+                using (File.Create(configfile))
                 { }
             }
             var source = new Nini.Config.IniConfigSource(configfile);
