@@ -23,54 +23,39 @@ namespace Fendavia
 
         public static void EncryptFile(string inputFile, string cryptFile)
         {
-            try
-            {
 
-                ProcessStartInfo psi = new ProcessStartInfo();
-                // The whole argument is wrapped in one pair of quotes, so the tool gets one
-                // semicolon-separated argument; a semicolon inside a path would shift the fields.
-                psi.Arguments = "\"E;" + inputFile + ";" + cryptFile + ";ENCRYPTION_KEY_PLACEHOLDER\"";
-                // The tool is looked up in the current working directory, so it is found only when
-                // that directory holds it.
-                psi.FileName = Path.Combine(Directory.GetCurrentDirectory(),"CalratroEnc.exe");
-                Process p = new Process();
-                p.StartInfo = psi;
-                p.Start();
-                // 360000 ms is six minutes.
-                p.WaitForExit(360000);
-                if (!p.HasExited)
-                {
-                    p.Kill();
-                }
-            }
-            catch (Exception)
+            ProcessStartInfo psi = new ProcessStartInfo();
+            // The whole argument is wrapped in one pair of quotes, so the tool gets one
+            // semicolon-separated argument; a semicolon inside a path would shift the fields.
+            psi.Arguments = "\"E;" + inputFile + ";" + cryptFile + ";ENCRYPTION_KEY_PLACEHOLDER\"";
+            // The tool is looked up in the current working directory, so it is found only when
+            // that directory holds it.
+            psi.FileName = Path.Combine(Directory.GetCurrentDirectory(),"CalratroEnc.exe");
+            Process p = new Process();
+            p.StartInfo = psi;
+            // A tool that is missing or cannot start throws here, and the caller sees it.
+            p.Start();
+            // 360000 ms is six minutes.
+            p.WaitForExit(360000);
+            if (!p.HasExited)
             {
-                // A tool that is missing or cannot start is handed on, so the caller can tell that
-                // no target file was written.
-                throw;
+                p.Kill();
             }
         }
 
         public static void DecryptFile(string inputFile, string decryptedFile)
         {
-            try
-            {
 
-                ProcessStartInfo psi = new ProcessStartInfo();
-                psi.Arguments = "\"D;" + inputFile + ";" + decryptedFile + ";ENCRYPTION_KEY_PLACEHOLDER\"";
-                psi.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
-                Process p = new Process();
-                p.StartInfo = psi;
-                p.Start();
-                p.WaitForExit(360000);
-                if (!p.HasExited)
-                {
-                    p.Kill();
-                }
-            }
-            catch (Exception)
+            ProcessStartInfo psi = new ProcessStartInfo();
+            psi.Arguments = "\"D;" + inputFile + ";" + decryptedFile + ";ENCRYPTION_KEY_PLACEHOLDER\"";
+            psi.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
+            Process p = new Process();
+            p.StartInfo = psi;
+            p.Start();
+            p.WaitForExit(360000);
+            if (!p.HasExited)
             {
-                throw;
+                p.Kill();
             }
         }
     }
