@@ -59,9 +59,19 @@ namespace Fendavia.Implementations
 
         public void DoExport()
         {
+            CopyAndShowCompleted(() => Common.PutFilesToUSB(Config.USBDriveLabel, Config.DCMFolder, ReportProgress));
+        }
+
+        public void DoImport()
+        {
+            CopyAndShowCompleted(() => Common.GetFilesFromUSB(Config.USBDriveLabel, Config.VarioGDTFolder, ReportProgress, new[] { ".gdt", ".gdt.enc", ".cgdt" }));
+        }
+
+        private void CopyAndShowCompleted(Action copy)
+        {
             try
             {
-                Common.PutFilesToUSB(Config.USBDriveLabel, Config.DCMFolder, ReportProgress);
+                copy();
             }
             catch (Exception ex)
             {
@@ -71,23 +81,6 @@ namespace Fendavia.Implementations
             }
             // After each run that did not fail the bar shows 100 and "Completed" for half a second,
             // then resets to 0 with empty text.
-            OnProgressChanged(100, "Completed");
-            Thread.Sleep(500);
-            OnProgressChanged(0, "");
-        }
-
-        public void DoImport()
-        {
-            try
-            {
-                Common.GetFilesFromUSB(Config.USBDriveLabel, Config.VarioGDTFolder, ReportProgress, new[] { ".gdt", ".gdt.enc", ".cgdt" });
-            }
-            catch (Exception ex)
-            {
-                // E.g. without the encryption tool: logged, and not shown as completed.
-                Logger.Error(ex.Message);
-                return;
-            }
             OnProgressChanged(100, "Completed");
             Thread.Sleep(500);
             OnProgressChanged(0, "");
